@@ -146,7 +146,7 @@ namespace ZenleNix
                 {
                     await Task.Delay(1000);
                     await EnsureNotRunning(task);
-                    EnsureFullWriteAccess(existingInstall.AppFilesFolder);
+                    IOHelpers.EnsureFullWriteAccess(existingInstall.AppFilesFolder);
                     await Task.Delay(1000);
                 }
             };
@@ -578,7 +578,7 @@ namespace ZenleNix
                     
                     var tempUnzip = IOHelpers.GetPendingDirectory();
 
-                    IOHelpers.ClearFolderContents(installation.AppFilesFolder, specialHandling: true);
+                    IOHelpers.ClearFolderContents(installation.AppFilesFolder, restoreOnException: true);
                     IOHelpers.CopyFolderContents(tempUnzip, installation.AppFilesFolder);
                     IOHelpers.SaveFile(Path.Combine(installation.AppFilesFolder, "install.json"),
                         Helpers.Json.Serialize(installation.Properties));
@@ -598,7 +598,7 @@ namespace ZenleNix
                 MustModifySelf = typeof(InstallSteps).Assembly.Location.Contains(installation.AppFilesFolder),
                 Task = async (setProgress, cancellationToken) =>
                 {
-                    IOHelpers.ClearFolderContents(installation.AppFilesFolder, specialHandling: true);
+                    IOHelpers.ClearFolderContents(installation.AppFilesFolder, restoreOnException: true);
                     try
                     {
                         IOHelpers.DeleteFolder(installation.AppFilesFolder);
