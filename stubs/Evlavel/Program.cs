@@ -1,3 +1,7 @@
+// Stand-in for Evlavel, the desktop app that the installer installs, so that the installer's tests
+// can run it: it serves the "Evlavel-IPC" named pipe in the protocol of the installer's AppClient
+// (a 4-byte length, then UTF-8 JSON), answers {"type":"exit-with-state"} with {"type":"OK"} and
+// exits. A connection that sends nothing is closed and the next one awaited.
 using System;
 using System.IO;
 using System.IO.Pipes;
@@ -7,12 +11,6 @@ using System.Text;
 
 namespace Evlavel
 {
-    /// <summary>
-    /// Stand-in for Evlavel, the desktop app that the installer installs, so that the installer's
-    /// tests can run it: it serves the "Evlavel-IPC" named pipe in the protocol of the installer's
-    /// AppClient (a 4-byte length, then UTF-8 JSON), answers {"type":"exit-with-state"} with
-    /// {"type":"OK"} and exits. A connection that sends nothing is closed and the next one awaited.
-    /// </summary>
     static class Program
     {
         [DataContract]

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 using ZenleNix.Helpers;
@@ -174,7 +175,7 @@ namespace ZenleNix.Tests
         }
 
         [Fact]
-        public void ApplyUpdateClosesTheRunningAppAndLaunchesTheNewVersion()
+        public async Task ApplyUpdateClosesTheRunningAppAndLaunchesTheNewVersion()
         {
             AssertSucceeded(RunJob("--install", "--no-start-menu", "--no-desktop"));
             var app = Process.Start(Path.Combine(AppFolder, "Evlavel.exe"));
@@ -187,7 +188,7 @@ namespace ZenleNix.Tests
             Assert.True(app.WaitForExit(10000), "The running app was not asked to exit");
             Assert.Equal("1.0.1", InstallationInfo.GetCurrent().AppFilesIndex.Version);
             WaitFor(AppClient.IsPipeServerOpen);
-            AppClient.ShutdownWithWorkspaceState().Wait();
+            await AppClient.ShutdownWithWorkspaceState();
         }
 
         [Fact]
