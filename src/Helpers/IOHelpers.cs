@@ -48,19 +48,23 @@ namespace ZenleNix.Helpers
                                 int bytesRead = 0;
                                 int bufferSize = 0x14000;
                                 var buffer = new byte[bufferSize];
-                                // The loop relies on ContentLength; when the server sends no
-                                // length it is -1 and nothing is read. If the stream ends early,
-                                // ReadAsync keeps returning 0 and the loop never finishes.
-                                while (bytesRead < response.ContentLength)
+                                // Reads until the stream ends; ContentLength is -1 when the server
+                                // sends no length, and then no progress is reported.
+                                while (true)
                                 {
                                     cancellationToken.ThrowIfCancellationRequested();
                                     int justRead = await sourceStream.ReadAsync(
                                         buffer, 0, bufferSize, cancellationToken);
+                                    if (justRead == 0) break;
                                     bytesRead += justRead;
                                     await destinationStream.WriteAsync(
                                         buffer, 0, justRead, cancellationToken);
                                     // Example: 40,960 of 163,840 bytes read reports 25.0.
-                                    setProgress(100.0 * bytesRead / response.ContentLength);
+                                    if (response.ContentLength > 0) setProgress(100.0 * bytesRead / response.ContentLength);
+                                }
+                                if (bytesRead < response.ContentLength)
+                                {
+                                    throw new IOException("The download ended before all of the file was received");
                                 }
                             }
                         }

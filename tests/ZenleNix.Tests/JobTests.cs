@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -33,6 +34,7 @@ namespace ZenleNix.Tests
 
         public void Dispose()
         {
+            ServicePointManager.ServerCertificateValidationCallback = null;
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.bpad", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\Evlavel.File", false);
@@ -45,10 +47,10 @@ namespace ZenleNix.Tests
         /// <summary>
         /// Writes the versions list with a package for each channel's version.
         /// </summary>
-        private void PublishVersions(string stable, string beta)
+        private void PublishVersions(string stable, string beta, string stablePath = null)
         {
             File.WriteAllText(LatestVersions.Address, "{\"channels\": ["
-                + "{\"name\": \"Stable\", \"version\": \"" + stable + "\", \"path\": \"" + MakePackage(stable).Replace("\\", "\\\\") + "\"},"
+                + "{\"name\": \"Stable\", \"version\": \"" + stable + "\", \"path\": \"" + (stablePath ?? MakePackage(stable)).Replace("\\", "\\\\") + "\"},"
                 + "{\"name\": \"Beta\", \"version\": \"" + beta + "\", \"path\": \"" + MakePackage(beta).Replace("\\", "\\\\") + "\"}]}");
         }
 
@@ -155,6 +157,24 @@ namespace ZenleNix.Tests
             {
                 Assert.Equal("Evlavel.File", association.GetValue(""));
             }
+
+            // From an https address: a package sent with no stated length installs; one cut short
+            // fails and leaves the installation as it was.
+            HttpsServer.TrustCertificate();
+            var package = File.ReadAllBytes(MakePackage("1.0.1"));
+            using (var server = new HttpsServer(package, null))
+            {
+                PublishVersions("1.0.1", "1.1.0-beta", server.Address);
+                AssertSucceeded(RunJob("--install", "--single-user", "--no-start-menu", "--no-desktop", "--channel", "Stable"));
+            }
+            Assert.Equal("1.0.1", InstallationInfo.GetCurrent().AppFilesIndex.Version);
+            using (var server = new HttpsServer(package.Take(package.Length / 2).ToArray(), package.Length))
+            {
+                PublishVersions("1.0.2", "1.1.0-beta", server.Address);
+                task = RunJob("--install", "--single-user", "--no-start-menu", "--no-desktop", "--channel", "Stable");
+            }
+            Assert.True(task.HasError);
+            Assert.Equal("1.0.1", InstallationInfo.GetCurrent().AppFilesIndex.Version);
         }
 
         [Fact]
