@@ -34,8 +34,7 @@ namespace ZenleNix.Models
                 try
                 {
                     // A missing or failed lookup is retried once here; if a lookup is already
-                    // running, UpdateAvailableVersions returns at once without calling onDone, and
-                    // this await never completes.
+                    // running, this waits for it to end.
                     if (AvailableVersions == null || ErrorGettingAvailableVersions == true)
                     {
                         var promise = new TaskCompletionSource<object>();
@@ -79,6 +78,9 @@ namespace ZenleNix.Models
 
         internal LatestVersions AvailableVersions { get; set; }
 
+        private readonly object _lookupLock = new object();
+        private Action _pendingOnDone;
+
         public string AvailableVersion => GetChannel()?.Version ?? "";
 
         private ChannelInfo GetChannel()
@@ -88,10 +90,14 @@ namespace ZenleNix.Models
 
         public void UpdateAvailableVersions(Action onDone = null)
         {
-            // Only one lookup runs at a time; a second call made during a lookup is dropped, along
-            // with its onDone callback.
-            if (IsUpdatingAvailableVersions) return;
-            IsUpdatingAvailableVersions = true;
+            // Only one lookup runs at a time; a second call made during a lookup has its onDone
+            // callback run when that lookup ends.
+            lock (_lookupLock)
+            {
+                _pendingOnDone += onDone;
+                if (IsUpdatingAvailableVersions) return;
+                IsUpdatingAvailableVersions = true;
+            }
             ViewModelHelpers.StateChanged(Owner);
             Task.Run(async () =>
             {
@@ -110,11 +116,17 @@ namespace ZenleNix.Models
                 }
                 finally
                 {
-                    IsUpdatingAvailableVersions = false;
+                    Action done;
+                    lock (_lookupLock)
+                    {
+                        IsUpdatingAvailableVersions = false;
+                        done = _pendingOnDone;
+                        _pendingOnDone = null;
+                    }
                     ViewModelHelpers.StateChanged(Owner);
 
                     // onDone runs after the state refresh, whether the lookup succeeded or failed.
-                    onDone?.Invoke();
+                    done?.Invoke();
                 }
             });
         }

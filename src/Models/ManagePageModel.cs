@@ -62,8 +62,7 @@ namespace ZenleNix.Models
             {
                 try
                 {
-                    // Same retry-then-wait logic as the install page, with the same risk of
-                    // hanging if a lookup is already in progress.
+                    // Same retry-then-wait logic as the install page.
                     if (AvailableVersions == null || ErrorGettingAvailableVersions == true)
                     {
                         var promise = new TaskCompletionSource<object>();
@@ -113,6 +112,9 @@ namespace ZenleNix.Models
 
         internal LatestVersions AvailableVersions { get; set; }
 
+        private readonly object _lookupLock = new object();
+        private Action _pendingOnDone;
+
         public string AvailableVersion => GetChannel()?.Version ?? "";
 
         private ChannelInfo GetChannel()
@@ -130,8 +132,12 @@ namespace ZenleNix.Models
 
         public void UpdateAvailableVersions(Action onDone = null)
         {
-            if (IsUpdatingAvailableVersions) return;
-            IsUpdatingAvailableVersions = true;
+            lock (_lookupLock)
+            {
+                _pendingOnDone += onDone;
+                if (IsUpdatingAvailableVersions) return;
+                IsUpdatingAvailableVersions = true;
+            }
             ViewModelHelpers.StateChanged(Owner);
             Task.Run(async () =>
             {
@@ -148,10 +154,16 @@ namespace ZenleNix.Models
                 }
                 finally
                 {
-                    IsUpdatingAvailableVersions = false;
+                    Action done;
+                    lock (_lookupLock)
+                    {
+                        IsUpdatingAvailableVersions = false;
+                        done = _pendingOnDone;
+                        _pendingOnDone = null;
+                    }
                     ViewModelHelpers.StateChanged(Owner);
 
-                    onDone?.Invoke();
+                    done?.Invoke();
                 }
             });
         }
