@@ -781,7 +781,7 @@ namespace ZenleNix
             {
                 Message = TextToTranslate.Create("Deleting files..."),
                 EstimatedTime = 1,
-                RequiresAdmin = true,
+                RequiresAdmin = installation.IsForMachine,
                 MustModifySelf = typeof(InstallSteps).Assembly.Location.Contains(@"AppData\Local\Evlavel"),
                 Task = async (setProgress, cancellationToken) =>
                 {
@@ -863,7 +863,7 @@ namespace ZenleNix
                         if (channel == null || channel.Version == installation.AppFilesIndex?.Version)
                         {
                             Program.OutputLineImmediate("Available Version: none");
-                            if (channel?.Name?.ToLower() == "stable" && versionInfo.GetChannel("beta")?.Version != installation.AppFilesIndex?.Version)
+                            if (channel?.Name?.ToLower() == "stable" && versionInfo.GetChannel("beta") is ChannelInfo beta && beta.Version != installation.AppFilesIndex?.Version)
                             {
                                 task.PendingDoneMessage = TextToTranslate.Create("No app update was found, although a new preview version is available on the beta channel. To change to the beta channel, click '{0}'.", TextToTranslate.Create("Manage Installation"));
                             }
