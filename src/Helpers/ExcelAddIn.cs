@@ -29,14 +29,18 @@ namespace ZenleNix.Helpers
                             // Entries are kept only when they are empty or do not contain
                             // "Evlavel"; passing no new values means every matching entry is
                             // deleted.
-                            SetExcelOpenSetting(Registry.Users.OpenSubKey(keyName), v => v == null || !v.Contains("Evlavel"), Enumerable.Empty<string>());
+                            using (var userKey = Registry.Users.OpenSubKey(keyName))
+                            {
+                                SetExcelOpenSetting(userKey, v => v == null || !v.Contains("Evlavel"), Enumerable.Empty<string>());
+                            }
                         } catch (Exception e) // either we couldn't write to a hive or there was some other issue
                         {
                             Program.HandleNonCriticalError(e);
                         }
                     }
-                } catch // can't access Registry.Users -> maybe their Windows admin blocked it
+                } catch (Exception e) // can't access Registry.Users -> maybe their Windows admin blocked it
                 {
+                    Program.HandleNonCriticalError(e);
                 }
             } else
             {

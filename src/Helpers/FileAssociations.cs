@@ -93,11 +93,13 @@ namespace ZenleNix.Helpers
                 {
                     try
                     {
-                        var userKey = Registry.Users.OpenSubKey(subkeyName, true);
-                        if(userKey == null)
-                            continue;
-                        userKey.DeleteSubKeyTree(@"Software\Classes\.bpad", false);
-                        userKey.DeleteSubKeyTree(@"Software\Classes\Evlavel.File", false);
+                        using (var userKey = Registry.Users.OpenSubKey(subkeyName, true))
+                        {
+                            if(userKey == null)
+                                continue;
+                            userKey.DeleteSubKeyTree(@"Software\Classes\.bpad", false);
+                            userKey.DeleteSubKeyTree(@"Software\Classes\Evlavel.File", false);
+                        }
                     }
                     catch (Exception err)
                     {

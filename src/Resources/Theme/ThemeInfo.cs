@@ -29,11 +29,9 @@ namespace ZenleNix.Resources.Theme
         public static void SetTheme(ResourceDictionary theme)
         {
             // Any failure, including a missing main dictionary or a merged dictionary without a
-            // Source, is swallowed and leaves the theme partly applied.
+            // Source, is swallowed and leaves the theme partly applied and CurrentTheme unchanged.
             try
             {
-                CurrentTheme = theme;
-
                 // Overwrite values in main dictionary.
                 var mainDict = Application.Current.Resources.MergedDictionaries.FirstOrDefault(d => d.Source.OriginalString.Trim('/') == "/ZenleNix;component/Theme.xaml".Trim('/'));
                 // Keys are copied one by one into the existing dictionary rather than replacing
@@ -42,6 +40,8 @@ namespace ZenleNix.Resources.Theme
                 {
                     mainDict[key] = theme[key];
                 }
+
+                CurrentTheme = theme;
             }
             catch { }
         }
