@@ -117,8 +117,8 @@ namespace ZenleNix
         {
             var isUninstallerRunningFromInstallDir = typeof(InstallSteps).Assembly.Location.Contains(existingInstall.AppFilesFolder);
             var steps = GetUninstallSteps(task, existingInstall, removeAll).ToArray();
-            var canRemoveAllSteps = steps.Any(step => step.RequiresAdmin);
-            if ((canRemoveAllSteps && !HasAdmin) || isUninstallerRunningFromInstallDir)
+            var requiresAdmin = steps.Any(step => step.RequiresAdmin);
+            if ((requiresAdmin && !HasAdmin) || isUninstallerRunningFromInstallDir)
             {
                 Restart(new Args()
                 {
@@ -126,7 +126,7 @@ namespace ZenleNix
                     WholeMachine = existingInstall.IsForMachine,
                     RemoveAll = removeAll,
                     Continue = true,
-                }, asAdmin: canRemoveAllSteps, copyToTemp: isUninstallerRunningFromInstallDir);
+                }, asAdmin: requiresAdmin, copyToTemp: isUninstallerRunningFromInstallDir);
                 return;
             }
             RunSteps(task, steps);
@@ -223,11 +223,11 @@ namespace ZenleNix
         public static void StartActionSteps(TaskInfo task, Args actions)
         {
             var steps = GetActionSteps(task, actions).ToArray();
-            var canBeAsAdmin = steps.Any(step => step.RequiresAdmin);
-            var isSelf = steps.Any(step => step.MustModifySelf);
-            if ((canBeAsAdmin && !HasAdmin) || isSelf)
+            var requiresAdmin = steps.Any(step => step.RequiresAdmin);
+            var mustModifySelf = steps.Any(step => step.MustModifySelf);
+            if ((requiresAdmin && !HasAdmin) || mustModifySelf)
             {
-                Restart(actions, asAdmin: canBeAsAdmin, copyToTemp: isSelf);
+                Restart(actions, asAdmin: requiresAdmin, copyToTemp: mustModifySelf);
                 return;
             }
             RunSteps(task, steps);
@@ -809,8 +809,8 @@ namespace ZenleNix
 
         private static IEnumerable<string> GetUserProfileDirectories(bool includeShared)
         {
-            string programFilesFolder = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
-            foreach (var dir in Directory.EnumerateDirectories(programFilesFolder))
+            string usersFolder = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+            foreach (var dir in Directory.EnumerateDirectories(usersFolder))
             {
                 var name = Path.GetFileName(dir);
                 if (name == "Public" || name == "All Users")
