@@ -103,8 +103,7 @@ namespace ZenleNix.Models
             {
                 try
                 {
-                    var result = await LatestVersions.Get();
-                    AvailableVersions = result;
+                    AvailableVersions = await LatestVersions.Get();
                     // A success clears any earlier error flag, but AvailableVersionsError keeps
                     // the last exception.
                     ErrorGettingAvailableVersions = false;

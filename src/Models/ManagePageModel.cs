@@ -143,8 +143,7 @@ namespace ZenleNix.Models
             {
                 try
                 {
-                    var result = await LatestVersions.Get();
-                    AvailableVersions = result;
+                    AvailableVersions = await LatestVersions.Get();
                     ErrorGettingAvailableVersions = false;
                 }
                 catch (Exception e)
