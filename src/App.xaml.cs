@@ -18,7 +18,7 @@ namespace ZenleNix
                 // Apply dark theme based on system preference before window loads
                 if (ShouldUseDarkMode())
                 {
-                    ZenleNix.Resources.Theme.ThemeInfo.SetTheme("/ZenleNix;component/Resources/Theme/DarkTheme.xaml");
+                    ZenleNix.Resources.Theme.ThemeInfo.SetTheme(ZenleNix.Resources.Theme.ThemeInfo.DarkThemeUri);
                 }
 
                 var args = PendingActions;
